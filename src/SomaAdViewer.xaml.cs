@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
@@ -732,7 +731,7 @@ namespace SOMAWP7
                             }
                             else
                             {
-                                if ((Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
+                                if ((Application.Current.Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
                                 {
                                     background = "#FFFFFFFF";
                                 }
