@@ -54,6 +54,7 @@ namespace Example
             {
                 Console.WriteLine("No ad within 10 s");
             }
+            Console.WriteLine("The ad server was asked: " + string.Join(" ", server.Requests));
             Console.WriteLine("Isolated storage holds: " + string.Join(", ", IsolatedStorageFile.GetUserStoreForApplication().GetFileNames()));
             Console.WriteLine("Tapping the ad");
             ((FrameworkElement)viewer.FindName("rectangleForGestures")).Touch();

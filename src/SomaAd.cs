@@ -147,7 +147,7 @@ namespace SOMAWP7
         private string _gps;
 
         /// <summary>
-        /// The milliseconds between two ads; a change takes effect while ads are fetched.
+        /// The milliseconds between two ads; a change while ads are fetched times the next one anew.
         /// </summary>
         public int AdInterval
         {
@@ -155,9 +155,12 @@ namespace SOMAWP7
             set
             {
                 _adInterval = value;
-                if (adTimer != null)
+                lock (adLock)
                 {
-                    adTimer.Change(_adInterval, _adInterval);
+                    if (adTimer != null)
+                    {
+                        adTimer.Change(_adInterval, Timeout.Infinite);
+                    }
                 }
             }
         }
@@ -272,7 +275,7 @@ namespace SOMAWP7
                         watcher = new GeoCoordinateWatcher();
                         watcher.Start();
                     }
-                    adTimer = new Timer(adTimer_Tick, null, 0, _adInterval);
+                    adTimer = new Timer(adTimer_Tick, null, 0, Timeout.Infinite);
                 }
             }
         }
@@ -296,56 +299,63 @@ namespace SOMAWP7
             }
         }
 
+        /// <summary>
+        /// Gets one ad, raises NewAdAvailable on the UI thread, and times the next one.
+        /// </summary>
         private void adTimer_Tick(object state)
         {
+            string response = "";
+            try
+            {
+                WebClient client = new WebClient();
+                response = client.DownloadString(RequestAddress());
+                XElement answer = XElement.Parse(response);
+                _status = (string)answer.Element("status");
+                if (_status == "error")
+                {
+                    _errorCode = (string)answer.Element("error").Element("code");
+                    _errorDescription = (string)answer.Element("error").Element("desc");
+                }
+                else
+                {
+                    XElement ad = answer.Element("ad");
+                    _adType = (string)ad.Attribute("type");
+                    _adText = (string)ad.Element("text");
+                    _uri = (string)ad.Element("target");
+                    if (_adType == "IMG")
+                    {
+                        StoreImage(client, (string)ad.Element("link"));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _status = "error";
+                _errorCode = ex.GetType().Name;
+                _errorDescription = ex.Message;
+                ErrorLog.PutError("Failure while getting ad", ex.Message, ex.StackTrace, response, this);
+            }
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                if (_status != "error" && _adType == "IMG")
+                {
+                    using (IsolatedStorageFileStream image = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(_adImageFileName, FileMode.Open, FileAccess.Read))
+                    {
+                        _adImage = new BitmapImage();
+                        _adImage.SetSource(image);
+                    }
+                }
+                if (NewAdAvailable != null)
+                {
+                    NewAdAvailable(this, new EventArgs());
+                }
+            });
             lock (adLock)
             {
-                string response = "";
-                try
+                if (adTimer != null)
                 {
-                    WebClient client = new WebClient();
-                    response = client.DownloadString(RequestAddress());
-                    XElement answer = XElement.Parse(response);
-                    _status = (string)answer.Element("status");
-                    if (_status == "error")
-                    {
-                        _errorCode = (string)answer.Element("error").Element("code");
-                        _errorDescription = (string)answer.Element("error").Element("desc");
-                    }
-                    else
-                    {
-                        XElement ad = answer.Element("ad");
-                        _adType = (string)ad.Attribute("type");
-                        _adText = (string)ad.Element("text");
-                        _uri = (string)ad.Element("target");
-                        if (_adType == "IMG")
-                        {
-                            StoreImage(client, (string)ad.Element("link"));
-                        }
-                    }
+                    adTimer.Change(_adInterval, Timeout.Infinite);
                 }
-                catch (Exception ex)
-                {
-                    _status = "error";
-                    _errorCode = ex.GetType().Name;
-                    _errorDescription = ex.Message;
-                    ErrorLog.PutError("Failure while getting ad", ex.Message, ex.StackTrace, response, this);
-                }
-                Deployment.Current.Dispatcher.BeginInvoke(() =>
-                {
-                    if (_status != "error" && _adType == "IMG")
-                    {
-                        using (IsolatedStorageFileStream image = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(_adImageFileName, FileMode.Open, FileAccess.Read))
-                        {
-                            _adImage = new BitmapImage();
-                            _adImage.SetSource(image);
-                        }
-                    }
-                    if (NewAdAvailable != null)
-                    {
-                        NewAdAvailable(this, new EventArgs());
-                    }
-                });
             }
         }
 

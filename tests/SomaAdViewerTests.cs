@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Device.Location;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
@@ -39,6 +42,7 @@ namespace SOMAWP7.Tests
                 "204|IMG|missing.png|http://ads.example/204",
                 "204|TXT|Back after a failure|http://ads.example/204",
                 "205|TXT|Targeted|http://ads.example/205",
+                "206|TXT|Located|http://ads.example/206",
                 "207|IMG|small.png|http://ads.example/207?image=1&b=2",
                 "207|TXT|Tap text|http://ads.example/207?text=1",
                 "208|TXT|Popup|http://ads.example/208",
@@ -105,11 +109,11 @@ namespace SOMAWP7.Tests
             return (SomaAd)typeof(SomaAdViewer).GetField("somaAd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewer);
         }
 
-        private static string LastRequest(string adspace)
+        private static string[] Requests(string adspace)
         {
             lock (Server.Requests)
             {
-                return Server.Requests.FindLast(query => query.Contains("adspace=" + adspace + "&"));
+                return Server.Requests.Where(query => query.Contains("adspace=" + adspace + "&")).ToArray();
             }
         }
 
@@ -157,6 +161,135 @@ namespace SOMAWP7.Tests
 
             Assert.Contains("width=480, height=80,", large);
             Assert.Contains("width=300, height=50,", broken);
+        }
+
+        [Fact]
+        public void AdsRefreshEveryIntervalUntilDispose()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(203, pages);
+            viewer.StartAds();
+            Assert.Contains("Refresh one", Next(pages));
+            AdsOf(viewer).AdInterval = 200;
+            Assert.Contains("Refresh two", Next(pages));
+            Assert.Contains("Refresh one", Next(pages));
+            viewer.Dispose();
+            Thread.Sleep(300);
+            int requests = Requests("203").Length;
+            Thread.Sleep(600);
+
+            Assert.Equal(requests, Requests("203").Length);
+        }
+
+        [Fact]
+        public void ServerErrorRaisesAdErrorAndShowsTheErrorPage()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(299, pages);
+            viewer.ShowErrors = true;
+            string error = null;
+            viewer.AdError += (sender, code, description) => error = code + ": " + description;
+            viewer.StartAds();
+            string page = Next(pages);
+            viewer.Dispose();
+
+            Assert.Equal("42: no ad is available for adspace 299", error);
+            Assert.Contains("<p>Error Code: 42</p>", page);
+        }
+
+        [Fact]
+        public void FailedRequestIsReportedInDebugAndTheNextAnswerShows()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(204, pages);
+            viewer.Debug = true;
+            viewer.ShowErrors = true;
+            string error = null;
+            viewer.AdError += (sender, code, description) => error = code + ": " + description;
+            viewer.StartAds();
+            string errorPage = Next(pages);
+            AdsOf(viewer).AdInterval = 200;
+            string page = Next(pages);
+            viewer.Dispose();
+
+            Assert.StartsWith("WebException: ", error);
+            Assert.Contains("<p>Error Code: WebException</p>", errorPage);
+            Assert.Contains("To: errors@adsdk.example\nSubject: SOMA Error Report\nBody:  SOMA Error ", Output.ToString());
+            Assert.Contains("Adspace:204\r\n\r\nError: Failure while getting ad", Output.ToString());
+            Assert.Contains("Back after a failure", page);
+        }
+
+        [Fact]
+        public void TargetingSetBeforeOrAfterStartGoesWithTheRequest()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(205, pages);
+            viewer.Age = 30;
+            viewer.Gender = "f";
+            viewer.Gender = "x";
+            viewer.Kws = "coffee tea";
+            viewer.Qs = "latte";
+            viewer.Country = "USA";
+            viewer.Countrycode = "US";
+            viewer.State = "WA";
+            viewer.Zip = "98101";
+            viewer.StartAds();
+            Next(pages);
+            string before = Requests("205").Last();
+            viewer.City = "Seattle";
+            viewer.Gps = "47.6,-122.3";
+            AdsOf(viewer).AdInterval = 200;
+            Next(pages);
+            viewer.Dispose();
+
+            Assert.Matches("^\\?pub=1&adspace=205&width=480&height=800&ownid=[^&]+&hash=[^&]+&age=30&gender=f&kws=coffee\\+tea&qs=latte&country=USA&countrycode=US&state=WA&zip=98101$", before);
+            Assert.EndsWith("&qs=latte&city=Seattle&country=USA&countrycode=US&state=WA&zip=98101&gps=47.6%2C-122.3", Requests("205").Last());
+        }
+
+        [Fact]
+        public void DevicePositionGoesAsGpsOnlyWithLocationUseOK()
+        {
+            GeoCoordinateWatcher.DeviceLocation = new GeoCoordinate(47.61, -122.33);
+            try
+            {
+                BlockingCollection<string> pages = new BlockingCollection<string>();
+                SomaAdViewer located = Viewer(206, pages);
+                located.StartAds();
+                Next(pages);
+                located.Dispose();
+                Assert.EndsWith("&gps=47.61%2C-122.33", Requests("206").Last());
+
+                SomaAdViewer unlocated = Viewer(206, pages);
+                unlocated.LocationUseOK = false;
+                unlocated.StartAds();
+                Next(pages);
+                unlocated.Dispose();
+                Assert.DoesNotContain("gps=", Requests("206").Last());
+            }
+            finally
+            {
+                GeoCoordinateWatcher.DeviceLocation = GeoCoordinate.Unknown;
+            }
+        }
+
+        [Fact]
+        public void DeviceIdentityIsStoredAndSentWithEachRequest()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(202, pages);
+            viewer.StartAds();
+            Next(pages);
+            viewer.Dispose();
+            string first = Requests("202").Last();
+            viewer = Viewer(202, pages);
+            viewer.StartAds();
+            Next(pages);
+            viewer.Dispose();
+
+            IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
+            Assert.Equal(settings["ownID"], System.Web.HttpUtility.ParseQueryString(first)["ownid"]);
+            Assert.Equal(settings["phoneNumberHash"], System.Web.HttpUtility.ParseQueryString(first)["hash"]);
+            Assert.Equal(first, Requests("202").Last());
         }
     }
 }
