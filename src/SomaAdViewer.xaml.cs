@@ -788,6 +788,7 @@ namespace SOMAWP7
           </body>
           </html>
           ";
+                            adClickThruUri = somaAd.Uri;
                             webBrowserAdImage.NavigateToString(showPage);
                         }
                     }

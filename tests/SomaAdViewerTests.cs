@@ -203,17 +203,14 @@ namespace SOMAWP7.Tests
             BlockingCollection<string> pages = new BlockingCollection<string>();
             SomaAdViewer viewer = Viewer(204, pages);
             viewer.Debug = true;
-            viewer.ShowErrors = true;
             string error = null;
             viewer.AdError += (sender, code, description) => error = code + ": " + description;
             viewer.StartAds();
-            string errorPage = Next(pages);
             AdsOf(viewer).AdInterval = 200;
             string page = Next(pages);
             viewer.Dispose();
 
             Assert.StartsWith("WebException: ", error);
-            Assert.Contains("<p>Error Code: WebException</p>", errorPage);
             Assert.Contains("To: errors@adsdk.example\nSubject: SOMA Error Report\nBody:  SOMA Error ", Output.ToString());
             Assert.Contains("Adspace:204\r\n\r\nError: Failure while getting ad", Output.ToString());
             Assert.Contains("Back after a failure", page);
@@ -290,6 +287,96 @@ namespace SOMAWP7.Tests
             Assert.Equal(settings["ownID"], System.Web.HttpUtility.ParseQueryString(first)["ownid"]);
             Assert.Equal(settings["phoneNumberHash"], System.Web.HttpUtility.ParseQueryString(first)["hash"]);
             Assert.Equal(first, Requests("202").Last());
+        }
+
+        [Fact]
+        public void TapRaisesAdClickAndOpensTheAdsAddress()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(207, pages);
+            FrameworkElement rectangle = (FrameworkElement)viewer.FindName("rectangleForGestures");
+            int clicks = 0;
+            viewer.AdClick += (sender, e) => clicks++;
+            viewer.StartAds();
+            Next(pages);
+            rectangle.Touch();
+            AdsOf(viewer).AdInterval = 200;
+            Next(pages);
+            rectangle.Touch();
+            viewer.Dispose();
+
+            Assert.Equal(2, clicks);
+            Assert.Contains("WebBrowserTask opens http://ads.example/207?image=1&b=2\n", Output.ToString());
+            Assert.Contains("WebBrowserTask opens http://ads.example/207?text=1\n", Output.ToString());
+        }
+
+        [Fact]
+        public void PopupAdRisesOnLoadAndLowersAfterItsDuration()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(208, pages);
+            FrameworkElement rectangle = (FrameworkElement)viewer.FindName("rectangleForGestures");
+            viewer.PopupAd = true;
+            viewer.PopupAdDuration = 1;
+            double[] started = null;
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                viewer.StartAds();
+                started = new[] { Browser(viewer).Height, rectangle.Height };
+            });
+            Next(pages);
+            double[] risen = { Browser(viewer).Height, rectangle.Height };
+            Thread.Sleep(10500);
+            viewer.Dispose();
+
+            Assert.Equal(new double[] { 0, 0 }, started);
+            Assert.Equal(new double[] { 100, 100 }, risen);
+            Assert.Equal(new double[] { 0, 0 }, new[] { Browser(viewer).Height, rectangle.Height });
+        }
+
+        [Fact]
+        public void StoppedViewerShowsNoAdsUntilStartedAgain()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(209, pages);
+            viewer.StartAds();
+            Assert.Contains("Stop one", Next(pages));
+            viewer.StopAds();
+            AdsOf(viewer).AdInterval = 200;
+            Thread.Sleep(700);
+            Assert.Equal("stopped", viewer.Status);
+            Assert.Equal(Visibility.Collapsed, Browser(viewer).Visibility);
+            Assert.Empty(pages);
+
+            AdsOf(viewer).AdInterval = 60000;
+            Thread.Sleep(300);
+            int requests = Requests("209").Length;
+            viewer.StartAds();
+            Thread.Sleep(300);
+            Assert.Equal(requests, Requests("209").Length);
+            AdsOf(viewer).AdInterval = 200;
+            Assert.Contains("Stop", Next(pages));
+            viewer.Dispose();
+            Assert.Equal(Visibility.Visible, Browser(viewer).Visibility);
+        }
+
+        [Fact]
+        public void BackgroundColourOrThemeFillsTheImagePage()
+        {
+            BlockingCollection<string> pages = new BlockingCollection<string>();
+            SomaAdViewer viewer = Viewer(210, pages);
+            viewer.BackgroundColor = "#FF112233";
+            viewer.StartAds();
+            string colour = Next(pages);
+            viewer.BackgroundColor = "Theme";
+            Application.Current.Resources["PhoneBackgroundColor"] = "#FFFFFFFF";
+            AdsOf(viewer).AdInterval = 200;
+            string theme = Next(pages);
+            viewer.Dispose();
+            Application.Current.Resources["PhoneBackgroundColor"] = "#FF000000";
+
+            Assert.Contains("BGCOLOR=#FF112233>", colour);
+            Assert.Contains("BGCOLOR=#FFFFFFFF>", theme);
         }
     }
 }

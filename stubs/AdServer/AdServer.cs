@@ -20,19 +20,14 @@ namespace Stubs
         private HttpListener listener = new HttpListener();
         private Dictionary<string, int> nextAd = new Dictionary<string, int>();
         private string address;
+        private string adsFile;
 
         public AdServer(int port, string adsFile)
         {
+            this.adsFile = Path.GetFullPath(adsFile);
             address = "http://127.0.0.1:" + port + "/";
             listener.Prefixes.Add(address);
-            _adsFile = Path.GetFullPath(adsFile);
         }
-
-        public string AdsFile
-        {
-            get { return _adsFile; }
-        }
-        private string _adsFile;
 
         /// <summary>
         /// The query of each ad request, in order.
@@ -47,7 +42,7 @@ namespace Stubs
         {
             AdServer server = new AdServer(int.Parse(args[0]), args[1]);
             server.Start();
-            Console.WriteLine("Ad server stand-in on " + server.address + " serving " + server.AdsFile);
+            Console.WriteLine("Ad server stand-in on " + server.address + " serving " + args[1]);
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -82,7 +77,7 @@ namespace Stubs
             byte[] body;
             if (path.StartsWith("/images/"))
             {
-                string file = Path.Combine(Path.GetDirectoryName(_adsFile), Path.GetFileName(path));
+                string file = Path.Combine(Path.GetDirectoryName(adsFile), Path.GetFileName(path));
                 if (!File.Exists(file))
                 {
                     context.Response.StatusCode = 404;
@@ -114,7 +109,7 @@ namespace Stubs
             {
                 return Error("41", "pub and adspace are required");
             }
-            string[][] ads = File.ReadAllLines(_adsFile).Select(line => line.Split('|')).Where(ad => ad.Length == 4 && ad[0].Trim() == adspace).ToArray();
+            string[][] ads = File.ReadAllLines(adsFile).Select(line => line.Split('|')).Where(ad => ad.Length == 4 && ad[0].Trim() == adspace).ToArray();
             if (ads.Length == 0)
             {
                 return Error("42", "no ad is available for adspace " + adspace);

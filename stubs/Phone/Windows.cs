@@ -19,16 +19,12 @@ namespace System.Windows
     /// </summary>
     public class DependencyProperty
     {
+        internal readonly string Name;
+
         internal DependencyProperty(string name)
         {
-            _name = name;
+            Name = name;
         }
-
-        internal string Name
-        {
-            get { return _name; }
-        }
-        private string _name;
     }
 
     /// <summary>
@@ -36,16 +32,12 @@ namespace System.Windows
     /// </summary>
     public class PropertyPath
     {
+        internal readonly DependencyProperty Property;
+
         public PropertyPath(DependencyProperty property)
         {
-            _property = property;
+            Property = property;
         }
-
-        internal DependencyProperty Property
-        {
-            get { return _property; }
-        }
-        private DependencyProperty _property;
     }
 
     /// <summary>
