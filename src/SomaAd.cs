@@ -25,6 +25,7 @@ namespace SOMAWP7
 
         private object adLock = new object();
         private Timer adTimer;
+        private bool adWaiting;
         private GeoCoordinateWatcher watcher;
         private Settings settings;
 
@@ -157,7 +158,7 @@ namespace SOMAWP7
                 _adInterval = value;
                 lock (adLock)
                 {
-                    if (adTimer != null)
+                    if (adTimer != null && adWaiting)
                     {
                         adTimer.Change(_adInterval, Timeout.Infinite);
                     }
@@ -275,6 +276,7 @@ namespace SOMAWP7
                         watcher = new GeoCoordinateWatcher();
                         watcher.Start();
                     }
+                    adWaiting = true;
                     adTimer = new Timer(adTimer_Tick, null, 0, Timeout.Infinite);
                 }
             }
@@ -304,6 +306,14 @@ namespace SOMAWP7
         /// </summary>
         private void adTimer_Tick(object state)
         {
+            lock (adLock)
+            {
+                if (!adWaiting)
+                {
+                    return;
+                }
+                adWaiting = false;
+            }
             string response = "";
             try
             {
@@ -349,14 +359,15 @@ namespace SOMAWP7
                 {
                     NewAdAvailable(this, new EventArgs());
                 }
-            });
-            lock (adLock)
-            {
-                if (adTimer != null)
+                lock (adLock)
                 {
-                    adTimer.Change(_adInterval, Timeout.Infinite);
+                    if (adTimer != null)
+                    {
+                        adWaiting = true;
+                        adTimer.Change(_adInterval, Timeout.Infinite);
+                    }
                 }
-            }
+            });
         }
 
         /// <summary>

@@ -29,6 +29,8 @@ namespace SOMAWP7.Tests
 
         static SomaAdViewerTests()
         {
+            // SomaAd's requests block pool threads; enough of them keep each request from waiting ~0.5 s for a new one.
+            ThreadPool.SetMinThreads(16, 16);
             string folder = Directory.CreateTempSubdirectory("somawp7").FullName;
             WriteImage(Path.Combine(folder, "small.png"), 300, 50);
             WriteImage(Path.Combine(folder, "large.png"), 400, 200);
