@@ -838,15 +838,16 @@ namespace SOMAWP7
             if (adClickThruUri != "")
             {
                 WebBrowserTask webBrowser = new WebBrowserTask();
-                webBrowser.URL = System.Net.HttpUtility.UrlEncode(adClickThruUri);
+                webBrowser.URL = adClickThruUri;
                 webBrowser.Show();
             }
         }
         private void UserControl_LayoutUpdated(object sender, EventArgs e)
         {
-            string background = (Resources["PhoneBackgroundColor"]).ToString();
+            LayoutUpdated -= UserControl_LayoutUpdated; // paints the space once, before an ad: a navigation lays the page out again
+            string background = (Application.Current.Resources["PhoneBackgroundColor"]).ToString();
             string background2;
-            if ((Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
+            if ((Application.Current.Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
             {
                 background2 = "#FFFFFFFF";
             }

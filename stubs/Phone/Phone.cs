@@ -73,7 +73,7 @@ namespace Microsoft.Phone.Tasks
     public class WebBrowserTask
     {
         /// <summary>
-        /// The address, escaped.
+        /// The address that the browser opens.
         /// </summary>
         public string URL
         {
@@ -84,7 +84,7 @@ namespace Microsoft.Phone.Tasks
 
         public void Show()
         {
-            Console.WriteLine("WebBrowserTask opens " + System.Net.WebUtility.UrlDecode(_url));
+            Console.WriteLine("WebBrowserTask opens " + _url);
         }
     }
 

@@ -65,6 +65,11 @@ namespace System.Windows
         public event EventHandler<System.Windows.Input.MouseButtonEventArgs> MouseLeftButtonDown;
 
         /// <summary>
+        /// Raised after a layout pass; nothing lays the page out here, so it is never raised.
+        /// </summary>
+        public event EventHandler LayoutUpdated { add { } remove { } }
+
+        /// <summary>
         /// The height that the app or an animation sets; NaN stretches it to its parent.
         /// </summary>
         public double Height
