@@ -556,18 +556,6 @@ namespace SOMAWP7
         /// </summary>
         public void StartAds()
         {
-            var osv = Environment.OSVersion;
-            Version version = osv.Version;
-            string platform = osv.Platform.ToString();
-            string operatingSystem = version.ToString();
-            int build = version.Build;
-            string build2 = build.ToString();
-            int major = version.Major;
-            string major2 = major.ToString();
-            int minor = version.Minor;
-            string minor2 = minor.ToString();
-            int revision = version.Revision;
-            string revision2 = revision.ToString();
             _status = "started";
 
             if(_popupAd)
@@ -671,9 +659,7 @@ namespace SOMAWP7
                 {
                     if (AdError != null)
                     {
-                        object errorObject = new object();
-                        EventArgs errorEventArgs = new EventArgs();
-                        AdError(errorObject, somaAd.ErrorCode, somaAd.ErrorDescription);
+                        AdError(new object(), somaAd.ErrorCode, somaAd.ErrorDescription);
                     }
                     adClickThruUri = "";
                     if (_showErrors)
@@ -696,9 +682,7 @@ namespace SOMAWP7
                 {
                     if (NewAdAvailable != null)
                     {
-                        object myObject1 = new object();
-                        EventArgs eventArgs1 = new EventArgs();
-                        NewAdAvailable(myObject1, eventArgs1);
+                        NewAdAvailable(new object(), new EventArgs());
                     }
 
                     lock (showAdLock)
@@ -810,9 +794,7 @@ namespace SOMAWP7
             if (PopupAd == true)
             {
                 popupAd.Begin();
-                object myState = new object();
-                TimerCallback tc = animationTimer_Tick;
-                animationTimer = new System.Threading.Timer(tc, myState, _popupAdDuration, 0);
+                animationTimer = new System.Threading.Timer(animationTimer_Tick, new object(), _popupAdDuration, 0);
             }
         }
         private void animationTimer_Tick(object myState)
@@ -831,9 +813,7 @@ namespace SOMAWP7
         {
             if (AdClick != null)
             {
-                object myObject1 = new object();
-                EventArgs eventArgs1 = new EventArgs();
-                AdClick(myObject1, eventArgs1);
+                AdClick(new object(), new EventArgs());
             }
             if (adClickThruUri != "")
             {
