@@ -715,7 +715,7 @@ namespace SOMAWP7
                             }
                             else
                             {
-                                if ((Application.Current.Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
+                                if (Application.Current.Resources["PhoneBackgroundColor"].ToString() == "#FFFFFFFF")
                                 {
                                     background = "#FFFFFFFF";
                                 }
@@ -825,19 +825,18 @@ namespace SOMAWP7
         private void UserControl_LayoutUpdated(object sender, EventArgs e)
         {
             LayoutUpdated -= UserControl_LayoutUpdated; // paints the space once, before an ad: a navigation lays the page out again
-            string background = (Application.Current.Resources["PhoneBackgroundColor"]).ToString();
-            string background2;
-            if ((Application.Current.Resources["PhoneBackgroundColor"]).ToString() == "#FFFFFFFF")
+            string background;
+            if (Application.Current.Resources["PhoneBackgroundColor"].ToString() == "#FFFFFFFF")
             {
-                background2 = "#FFFFFFFF";
+                background = "#FFFFFFFF";
             }
             else
             {
-                background2 = "#00000000";
+                background = "#00000000";
             }
 
             string showPage = showHtml1 + adPixelWidth + showHtml2 + adPixelHeight +
-                showHtml3 + background2 + @"> 
+                showHtml3 + background + @"> 
               </a>
               </body>
               </html>";
@@ -893,9 +892,8 @@ namespace SOMAWP7
                 if (somaAd.Debug == true)
                 {
 
-                    DateTime CurrentPacificTime = DateTime.Now;
-                    Time = CurrentPacificTime.ToString("yyyy-MM-dd HH:mm:ss.ffffff");
-                    Microsoft.Phone.Tasks.EmailComposeTask email = new Microsoft.Phone.Tasks.EmailComposeTask();
+                    Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffff");
+                    EmailComposeTask email = new EmailComposeTask();
                     email.To = "errors@adsdk.example";
                     email.Subject = "SOMA Error Report";
                     StringBuilder builder = new StringBuilder();
@@ -909,7 +907,7 @@ namespace SOMAWP7
                     builder.Append(sXML);
                     builder.Append(" ");
                     email.Body = builder.ToString();
-                    email.Show(); ;
+                    email.Show();
                 }
             }
             catch
@@ -962,8 +960,8 @@ namespace SOMAWP7
                         string hashSeed = Guid.NewGuid().ToString();
                         
                         System.Security.Cryptography.SHA256Managed sha = new System.Security.Cryptography.SHA256Managed();
-                        Byte[] hash = sha.ComputeHash(System.Text.Encoding.BigEndianUnicode.GetBytes(hashSeed));
-                        System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+                        Byte[] hash = sha.ComputeHash(Encoding.BigEndianUnicode.GetBytes(hashSeed));
+                        StringBuilder stringBuilder = new StringBuilder();
                         foreach (Byte hashByte in hash)
                             stringBuilder.Append(String.Format("{0:X}", hashByte));
                         phoneNumberHash = stringBuilder.ToString();

@@ -20,7 +20,7 @@ using Xunit;
 namespace SOMAWP7.Tests
 {
     /// <summary>
-    /// Each job of the control, run as an app runs it, against the stand-in ad server.
+    /// Each feature of the control, run as an app runs it, against the stand-in ad server.
     /// </summary>
     public class SomaAdViewerTests
     {
